@@ -1,0 +1,37 @@
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Titan.Core;
+
+public enum AttendanceFilter { All, Open, Accepted, Declined }
+public enum AttendanceStatus { Pending, Accepted, Declined, Maybe }
+public enum EventKind { Operation, Training, Other }
+
+/// <summary>
+/// Read returns null when no session has been stored.
+/// </summary>
+public interface ISessionStorage { SavedSession? Read(); void Write(SavedSession session); void Delete(); }
+public interface INewsService { Task<NewsSnapshot> GetLatestAsync(CancellationToken cancellationToken = default); }
+/// <summary>
+/// CheckAsync must run before InstallAsync, which accepts only the result the last check produced.
+/// </summary>
+public interface IUpdateService { Task<UpdateResult> CheckAsync(CancellationToken cancellationToken); Task InstallAsync(UpdateResult result, CancellationToken cancellationToken); }
+public interface ISetupLauncher { void Start(string setupPath); }
+public interface IDiagnosticSnapshot { string Read(); }
+/// <summary>
+/// The returned string may be null.
+/// </summary>
+public interface IDiagnosticReports { Task<string?> SendAsync(Member member, string description, string requestId, CancellationToken cancellationToken); }
+/// <summary>
+/// LoadAsync yields null when no preferences are available.
+/// </summary>
+public interface IDisplayPreferences { Task<DisplayPreferences?> LoadAsync(); Task SaveAsync(DisplayPreferences preferences); }
+
+public interface ICalendarExport
+{
+    /// <summary>
+    /// The bool reports whether the event was saved.
+    /// </summary>
+    Task<bool> SaveAsync(PlatoonEvent item);
+}

@@ -1,0 +1,6 @@
+namespace Titan.Core;
+
+public sealed record Member(string Id, string DisplayName, string Role)
+{
+  public string? BridgeVersion { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace Titan.Core;
+
+public static class Membership
+{
+  public static bool IsAllowed(string role) => role is "rekrut" or "vollmitglied";
+}
