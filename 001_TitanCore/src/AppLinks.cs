@@ -9,6 +9,8 @@ public sealed class AppLinks
     public string Calendar { get; set; } = "https://unit-portal.example/event-directory/kalender/";
     public string NewsPage { get; set; } = "https://unit-portal.example/category/aktuelles/news/";
     public string NewsFeed { get; set; } = "https://unit-portal.example/wp-json/titan-app/v1/news";
+    /// <summary>How many events the website's own event list shows; named in the list warning.</summary>
+    public int WebsitePastEventLimit { get; set; } = 50;
 
     /// <summary>
     /// Website must end in a slash, which Validate enforces, or the relative path would replace its

@@ -12,6 +12,17 @@ public enum EventKind { Operation, Training, Other }
 /// Read returns null when no session has been stored.
 /// </summary>
 public interface ISessionStorage { SavedSession? Read(); void Write(SavedSession session); void Delete(); }
+/// <summary>
+/// The live event calls PlatoonApp makes; ListWarning is the warning of the last list load, or null.
+/// </summary>
+public interface IEventService
+{
+    string? ListWarning { get; }
+    Task<IReadOnlyList<EventAttendance>> GetEventsAsync(Member member, CancellationToken cancellationToken = default);
+    Task<EventAttendance> GetEventAsync(Member member, string eventId, CancellationToken cancellationToken = default);
+    Task<EventAttendance> SetAttendanceAsync(Member member, string eventId, AttendanceStatus status, CancellationToken cancellationToken = default);
+    Task<CampaignLink?> GetCampaignAsync(Member member, CancellationToken cancellationToken = default);
+}
 public interface INewsService { Task<NewsSnapshot> GetLatestAsync(CancellationToken cancellationToken = default); }
 /// <summary>
 /// CheckAsync must run before InstallAsync, which accepts only the result the last check produced.

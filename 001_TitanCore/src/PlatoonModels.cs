@@ -41,3 +41,6 @@ public sealed record EventAttendance(PlatoonEvent Event, AttendanceStatus Status
 }
 
 public sealed record CampaignLink(string Name, string Url);
+
+public sealed record EventParticipants(IReadOnlyList<EventParticipant> Accepted, IReadOnlyList<EventParticipant> Declined);
+public sealed record EventParticipant(string Name, int Count, bool IsCurrentUser);

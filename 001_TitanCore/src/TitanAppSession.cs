@@ -121,7 +121,7 @@ public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
 
     public async Task<HttpResponseMessage> SendAsync(HttpClient client, HttpRequestMessage request,
                                                      Member member, CancellationToken ct,
-                                                     long? maxResponseBytes = null)
+                                                     long? maximumBytes = null)
     {
         // The bearer token is attached only to absolute HTTPS app API addresses on the website's
         // host, so it is never sent elsewhere.
@@ -152,7 +152,7 @@ public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
         {
             // The body is buffered up to the given limit before the status is judged, and the
             // response is disposed if that fails, so callers never get a half-read stream.
-            await response.Content.LoadIntoBufferAsync(maxResponseBytes ?? client.MaxResponseContentBufferSize, timeout.Token);
+            await response.Content.LoadIntoBufferAsync(maximumBytes ?? client.MaxResponseContentBufferSize, timeout.Token);
         }
         catch
         {
@@ -266,6 +266,133 @@ public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
             diagnostics?.Record("Logout.ServerUnreachable", new HttpRequestException());
         }
         return confirmed;
+    }
+
+    /// <summary>
+    /// Signs in through the browser, or restores the stored session. The attempt is the one
+    /// SignOutAsync and DisposeAsync cancel; a result that arrives after either is not kept.
+    /// </summary>
+    private async Task StartAsync(bool restore, CancellationToken cancellationToken)
+    {
+        using var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        lock (sync)
+        {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            activeAttempt = attempt;
+        }
+
+        try
+        {
+            BridgeSession started;
+            if (restore)
+            {
+                SavedSession? saved;
+                lock (sync)
+                {
+                    saved = storage.Read();
+                }
+                // Nothing stored: the caller stays on the login screen without an error.
+                if (saved == null)
+                {
+                    return;
+                }
+
+                try
+                {
+                    started = await bridge.RestoreAsync(saved, attempt.Token);
+                }
+                catch (Exception exception) when (exception is LoginException ||
+                    exception is HttpRequestException { StatusCode: System.Net.HttpStatusCode.Unauthorized })
+                {
+                    // A refused session is deleted; a network failure leaves it for a retry.
+                    lock (sync)
+                    {
+                        storage.Delete();
+                    }
+                    diagnostics?.Event("Session.RestoreRefused");
+                    throw exception as LoginException ?? new LoginException("Deine App-Sitzung ist abgelaufen. Bitte erneut anmelden.", exception);
+                }
+            }
+            else
+            {
+                started = await broker.SignInAsync(browser, attempt.Token);
+            }
+
+            lock (sync)
+            {
+                if (!disposed && !attempt.IsCancellationRequested)
+                {
+                    session = started;
+                    if (!restore)
+                    {
+                        try
+                        {
+                            storage.Write(new SavedSession { Token = started.Token, MemberId = started.Member.Id, ExpiresAt = started.ExpiresAt });
+                        }
+                        catch (Exception exception)
+                        {
+                            diagnostics?.Record("Session.Save", exception);
+                        }
+                    }
+                    diagnostics?.Event(restore ? "Session.Restored" : "Session.SignedIn");
+                    return;
+                }
+            }
+
+            // Signed out or disposed meanwhile: a fresh server session is revoked, not kept.
+            if (!restore)
+            {
+                await bridge.RevokeAsync(started.Token);
+            }
+            throw new OperationCanceledException(attempt.Token);
+        }
+        finally
+        {
+            lock (sync)
+            {
+                if (ReferenceEquals(activeAttempt, attempt))
+                {
+                    activeAttempt = null;
+                }
+            }
+        }
+    }
+
+    /// <summary>Re-reads the profile with the current token and replaces the member (same id).</summary>
+    public async Task RefreshAsync(CancellationToken cancellationToken)
+    {
+        BridgeSession current;
+        lock (sync)
+        {
+            current = session ?? throw new LoginException("Bitte erneut anmelden.");
+        }
+
+        BridgeSession confirmed;
+        try
+        {
+            confirmed = await bridge.RestoreAsync(new SavedSession { Token = current.Token, MemberId = current.Member.Id, ExpiresAt = current.ExpiresAt }, cancellationToken);
+        }
+        catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+        {
+            lock (sync)
+            {
+                if (ReferenceEquals(session, current))
+                {
+                    session = null;
+                    storage.Delete();
+                }
+            }
+            diagnostics?.Event("Session.Rejected");
+            throw new LoginException("Deine Sitzung ist ungültig. Bitte erneut anmelden.", exception);
+        }
+
+        lock (sync)
+        {
+            if (!disposed && ReferenceEquals(session, current))
+            {
+                current.Member = confirmed.Member;
+            }
+        }
     }
 
     public ValueTask DisposeAsync()

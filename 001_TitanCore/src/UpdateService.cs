@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace Titan.Core;
 
-public enum UpdateState { NotConfigured, Current, Available }
+public enum UpdateState { NotConfigured, Current, Available, Failed }
 
 public sealed class UpdateService : IUpdateService, IDisposable
 {

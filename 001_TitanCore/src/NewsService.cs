@@ -1,0 +1,3 @@
+namespace Titan.Core;
+
+public sealed record NewsSnapshot(IReadOnlyList<NewsArticle> Articles, DateTimeOffset FetchedAtUtc, bool IsStale);
