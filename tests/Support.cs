@@ -31,7 +31,7 @@ public sealed class BridgeHost : IAsyncDisposable
     public TestPlatform Platform { get; } = new();
     public IServiceCollection Services { get; }
     ServiceProvider? provider;
-    public IServiceProvider Provider => provider ??= Services.BuildServiceProvider();
+    public IServiceProvider Provider => Services as IServiceProvider ?? (provider ??= Services.BuildServiceProvider());
     public T Get<T>() where T : notnull => Provider.GetRequiredService<T>();
     public HttpClient Website() => new(app.GetTestServer().CreateHandler());
 
@@ -74,10 +74,12 @@ public sealed class BridgeHost : IAsyncDisposable
 public sealed class TestBrowser(BridgeHost host) : ILoginBrowser
 {
     public Func<Uri, Uri> Tamper { get; set; } = address => address;
+    public bool Fail { get; set; }
     public List<Uri> Opened { get; } = [];
 
     public void Open(Uri address)
     {
+        if (Fail) throw new LoginException("Der Standardbrowser konnte nicht geöffnet werden.", code: "browser_unavailable");
         Opened.Add(address);
         if (address.Host != new Uri(BridgeHost.Origin).Host) return;
         _ = Task.Run(async () =>

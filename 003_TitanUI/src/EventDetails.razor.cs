@@ -84,9 +84,9 @@ public class EventDetails : ComponentBase
         builder.CloseElement();
         builder.CloseElement();
 
-        // The stale banner is shown only for campaign events; CampaignStale on other kinds has no
+        // The stale banner is shown only for operations; CampaignStale on other kinds has no
         // visible effect.
-        if (ev.Kind == EventKind.Campaign && CampaignStale)
+        if (ev.Kind == EventKind.Operation && CampaignStale)
         {
             builder.AddMarkupContent(26,
                 "<p class=\"inline-notice\" role=\"status\">Die Kampagne konnte nicht aktualisiert werden. Eine vorhandene Anzeige stammt vom letzten erfolgreichen Abruf.</p>");
@@ -129,7 +129,7 @@ public class EventDetails : ComponentBase
         }));
         builder.CloseComponent();
 
-        if (ev.Kind == EventKind.Campaign)
+        if (ev.Kind == EventKind.Operation)
         {
             // Copied to a local so the child-content lambda below renders the campaign captured in
             // this pass rather than reading the parameter later.

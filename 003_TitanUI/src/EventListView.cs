@@ -271,5 +271,5 @@ builder.AddAttribute(146, "class", "event-load-time fine-print");
     /// <summary>
     /// Any value not listed here, including AttendanceFilter's "all" case, is shown as "Alle".
     /// </summary>
-    private static string StatusName(AttendanceFilter value) => value switch { AttendanceFilter.Pending => "Ausstehend", AttendanceFilter.Accepted => "Zugesagt", AttendanceFilter.Declined => "Abgesagt", _ => "Alle" };
+    private static string StatusName(AttendanceFilter value) => value switch { AttendanceFilter.Open => "Ausstehend", AttendanceFilter.Accepted => "Zugesagt", AttendanceFilter.Declined => "Abgesagt", _ => "Alle" };
 }

@@ -146,11 +146,14 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
         OnReady?.Invoke(this);
         try
         {
-            var prefs = await Preferences.LoadAsync();
-            compact = prefs.Compact;
-            // Large text is stored as a size of 120 percent; any other stored value means normal
-            // size.
-            largeText = prefs.TextSize == 120;
+            // Nothing saved yet (null) keeps the defaults.
+            if (await Preferences.LoadAsync() is { } prefs)
+            {
+                compact = prefs.Compact;
+                // Large text is stored as a size of 120 percent; any other stored value means normal
+                // size.
+                largeText = prefs.TextSize == 120;
+            }
         }
         catch (Exception error)
         {
@@ -638,7 +641,7 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
     void ShowOpenResponses()
     {
         Navigate("events");
-        statusFilter = AttendanceFilter.WaitingForResponse;
+        statusFilter = AttendanceFilter.Open;
     }
 
     void OpenAccount()
@@ -815,7 +818,7 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
     {
         feedbackRevision++;
         aboutNotice = null;
-        updateMessage = updateResult?.State == UpdateState.UpdateAvailable
+        updateMessage = updateResult?.State == UpdateState.Available
             ? updateResult.Message
             : "";
     }
@@ -1012,14 +1015,14 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
             updateResult = result;
             // An available update is always reported. Other results are reported only for the
             // user's own check, if it is still current.
-            updateMessage = result.State == UpdateState.UpdateAvailable ||
+            updateMessage = result.State == UpdateState.Available ||
                 feedback is not null && feedback == feedbackRevision ? result.Message : "";
             if (feedback is not null && feedback == feedbackRevision &&
                 member is not null && view == "settings")
                 aboutNotice = new ActionNotice(
                     "update",
-                    result.State == UpdateState.UpdateAvailable ? result.Message :
-                    result.State == UpdateState.UpToDate ? "Die App ist aktuell." : result.Message);
+                    result.State == UpdateState.Available ? result.Message :
+                    result.State == UpdateState.Current ? "Die App ist aktuell." : result.Message);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         catch (Exception error)
@@ -1060,15 +1063,15 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
     string AttendanceFeedback(string id) => responseErrors.TryGetValue(id, out var error)
         ? error
         : pendingResponses.TryGetValue(id, out var status)
-            ? $"{(status == AttendanceStatus.Confirmed ? "Zusage" : "Absage")}{(activeResponse == id ? " wird übertragen …" : " wartet auf Übertragung …")}"
+            ? $"{(status == AttendanceStatus.Accepted ? "Zusage" : "Absage")}{(activeResponse == id ? " wird übertragen …" : " wartet auf Übertragung …")}"
             : "";
 
     Task Respond(string id, AttendanceStatus status)
     {
-        // Only Confirmed or Declined can be sent, and not while an event has a pending reply or an
+        // Only Accepted or Declined can be sent, and not while an event has a pending reply or an
         // error that is not yet resolved.
         if (AttendanceBusy(id) || !RequireSession() || member is null ||
-            status is not (AttendanceStatus.Confirmed or AttendanceStatus.Declined))
+            status is not (AttendanceStatus.Accepted or AttendanceStatus.Declined))
             return Task.CompletedTask;
         var item = items.FirstOrDefault(x => x.Event.Id == id);
         // No request if the event is unknown, already has that status, or does not accept replies.
@@ -1123,7 +1126,7 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
                     if (!attempt.IsCancellationRequested && IsCurrentSession(captured, revision))
                     {
                         ApplyConfirmedEvent(updated);
-                        ShowSuccess($"{(request.Status == AttendanceStatus.Confirmed ? "Zusage" : "Absage")} für {updated.Event.Title} auf der Webseite gespeichert.");
+                        ShowSuccess($"{(request.Status == AttendanceStatus.Accepted ? "Zusage" : "Absage")} für {updated.Event.Title} auf der Webseite gespeichert.");
                     }
                 }
                 catch (OperationCanceledException) when (attempt.IsCancellationRequested)
@@ -1456,7 +1459,7 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
         // Captures the main element for the focus reset in OnAfterRenderAsync.
         builder.AddElementReferenceCapture(190, reference => mainContent = reference);
 
-        if (updateResult is { State: UpdateState.UpdateAvailable } && view != "settings")
+        if (updateResult is { State: UpdateState.Available } && view != "settings")
         {
             builder.OpenElement(191, "div");
             builder.AddAttribute(192, "class", "inline-notice startup-update");
