@@ -33,6 +33,17 @@ public class CoreRulesTests
         Assert.Throws<HostPageConfigurationException>(() => HostPagePolicy.ValidateImages("<meta content=\"default-src 'self'\">", links));
     }
 
+    sealed record ShippedSettings(AppLinks Links, UpdateOptions Updates);
+
+    [Fact]
+    public void Shipped_desktop_settings_and_host_page_pass_the_start_checks()
+    {
+        var folder = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "004_TitanDesktop");
+        var settings = System.Text.Json.JsonSerializer.Deserialize<ShippedSettings>(File.ReadAllText(Path.Combine(folder, "titan-settings.json")))!;
+        HostPagePolicy.ValidateImages(File.ReadAllText(Path.Combine(folder, "wwwroot", "index.html")), settings.Links);
+        Assert.Equal(("https://unit-portal.example/", 50, ""), (settings.Links.Website, settings.Links.WebsitePastEventLimit, settings.Updates.ManifestUrl));
+    }
+
     [Fact]
     public void Calendar_file_escapes_folds_and_refuses()
     {
