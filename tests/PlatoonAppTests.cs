@@ -36,18 +36,18 @@ public class PlatoonAppTests
 
         public void Wait(string text) => App.WaitForAssertion(() => Assert.Contains(text, App.Markup), TimeSpan.FromSeconds(10));
         /// <summary>Finds the element anew on every try, since background loads re-render the tree.</summary>
-        public void Click(string selector, string text)
+        public async Task Click(string selector, string text)
         {
             for (var attempt = 0; ; attempt++)
             {
                 AngleSharp.Dom.IElement? element = null;
                 App.WaitForAssertion(() => element = App.FindAll(selector).First(e => e.TextContent.Contains(text) || e.GetAttribute("aria-label") == text), TimeSpan.FromSeconds(10));
-                try { element!.Click(); return; }
+                try { await element!.ClickAsync(new()); return; }
                 catch (Bunit.Rendering.UnknownEventHandlerIdException) when (attempt < 5) { }
             }
         }
         public int Rows => App.FindAll(".event-row").Count;
-        public void Navigate(string label) => Click(".nav-item", label);
+        public Task Navigate(string label) => Click(".nav-item", label);
         public JsonNode Event(string id) => Host.State.Find(id)!;
 
         public async ValueTask DisposeAsync()
@@ -76,13 +76,13 @@ public class PlatoonAppTests
     public async Task Event_list_filters_by_kind_reply_and_search()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("Veranstaltungen");
+        await app.Navigate("Veranstaltungen");
         app.Wait("9 TERMINE");
-        app.Click(".filter-tabs button", "Trainings");
+        await app.Click(".filter-tabs button", "Trainings");
         Assert.Equal(4, app.Rows);
-        app.Click(".response-options button", "Zugesagt");
+        await app.Click(".response-options button", "Zugesagt");
         app.Wait("Hier ist noch Platz.");
-        app.Click(".empty-state button", "Alle Veranstaltungen anzeigen");
+        await app.Click(".empty-state button", "Alle Veranstaltungen anzeigen");
         Assert.Equal(9, app.Rows);
         app.App.Find(".search-field input").Input("sanität");
         Assert.Equal(2, app.Rows);
@@ -92,8 +92,8 @@ public class PlatoonAppTests
     public async Task Details_show_description_and_participants_and_save_a_calendar_file()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("Veranstaltungen");
-        app.Click(".row-title", "Operation Nordwind");
+        await app.Navigate("Veranstaltungen");
+        await app.Click(".row-title", "Operation Nordwind");
         app.Wait("Briefing 19:30 im Teamspeak");
         Assert.Contains("Trupp Kiebitz", app.App.Find(".participants-panel").TextContent);
         Assert.Contains("3 Personen", app.App.Find(".participants-panel").TextContent);
@@ -108,14 +108,14 @@ public class PlatoonAppTests
     public async Task Replies_from_the_list_and_from_details_reach_the_website()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("Veranstaltungen");
-        app.Click("button.rsvp", "Für Stammtisch zusagen");
+        await app.Navigate("Veranstaltungen");
+        await app.Click("button.rsvp", "Für Stammtisch zusagen");
         app.Wait("Zusage für Stammtisch auf der Webseite gespeichert.");
         Assert.Contains("1 Zusagen", app.App.FindAll(".event-row").First(row => row.TextContent.Contains("Stammtisch")).TextContent);
 
-        app.Click(".row-title", "Operation Nordwind");
+        await app.Click(".row-title", "Operation Nordwind");
         app.Wait("Briefing 19:30");
-        app.Click("button.rsvp", "Für Operation Nordwind absagen");
+        await app.Click("button.rsvp", "Für Operation Nordwind absagen");
         app.Wait("Absage für Operation Nordwind auf der Webseite gespeichert.");
         Assert.Equal(["4", "2"], app.App.FindAll(".detail-totals strong").Select(e => e.TextContent));
         Assert.Contains("Sgt. Adler", app.App.FindAll(".participant-group")[1].TextContent);
@@ -125,7 +125,7 @@ public class PlatoonAppTests
     public async Task News_page_shows_the_three_headlines()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("TITAN News");
+        await app.Navigate("TITAN News");
         app.App.WaitForAssertion(() => Assert.Equal(3, app.App.FindAll(".news-card").Count), TimeSpan.FromSeconds(10));
         Assert.Equal(["Neue Rekruten begrüßt", "Neue Kampagne angekündigt", "Rückblick auf Operation Altlast"], app.App.FindAll(".news-card h2").Select(e => e.TextContent));
     }
@@ -134,7 +134,7 @@ public class PlatoonAppTests
     public async Task Settings_save_the_display_refresh_all_data_and_send_a_fault_report()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("Einstellungen");
+        await app.Navigate("Einstellungen");
         app.App.FindAll("input[role=switch]")[0].Change(true);
         app.Wait("Darstellung gespeichert.");
         app.App.FindAll("input[role=switch]")[1].Change(true);
@@ -144,12 +144,12 @@ public class PlatoonAppTests
         Assert.Contains("compact", app.App.Find(".app-frame").ClassName);
         Assert.Contains("text-size-120", app.App.Find(".app-frame").ClassName);
 
-        app.Click("button", "Alle Daten aktualisieren");
+        await app.Click("button", "Alle Daten aktualisieren");
         app.Wait("Daten aktualisiert.");
 
-        app.Click("button", "Fehler melden");
+        await app.Click("button", "Fehler melden");
         app.App.Find("#diagnostic-description").Input("Die Terminliste lädt nicht.");
-        app.Click("button", "Bericht senden");
+        await app.Click("button", "Bericht senden");
         app.Wait("Bericht gesendet. Berichtsnummer:");
         Assert.Equal(1, app.Host.State.ReportCount);
     }
@@ -158,13 +158,13 @@ public class PlatoonAppTests
     public async Task Update_check_shows_its_result_and_installs_an_offered_update()
     {
         await using var app = await Harness.SignedInAsync(host => host.Settings.UpdateVersion = "0.1.0.0");
-        app.Navigate("Einstellungen");
-        app.Click("button", "Auf Updates prüfen");
+        await app.Navigate("Einstellungen");
+        await app.Click("button", "Auf Updates prüfen");
         app.Wait("Die App ist aktuell.");
         app.Host.Settings.UpdateVersion = "0.2.0.0";
-        app.Click("button", "Auf Updates prüfen");
+        await app.Click("button", "Auf Updates prüfen");
         app.Wait("Version 0.2.0.0 ist verfügbar.");
-        app.Click("button", "Update installieren");
+        await app.Click("button", "Update installieren");
         app.App.WaitForAssertion(() => Assert.Single(app.Host.Platform.Started));
     }
 
@@ -173,16 +173,16 @@ public class PlatoonAppTests
     {
         await using var app = await Harness.SignedInAsync();
         app.Wait("TITAN Kampagne");
-        app.Click(".quicklinks button", "TITAN Kampagne");
-        app.Click(".quicklinks button", "TITAN Kalender");
-        app.Click(".quicklinks button", "TITAN Wiki im Standardbrowser öffnen");
-        app.Click(".nav-item", "TITAN Ocap im Standardbrowser öffnen");
-        app.Navigate("TITAN News");
-        app.Click("button", "Webseite öffnen");
+        await app.Click(".quicklinks button", "TITAN Kampagne");
+        await app.Click(".quicklinks button", "TITAN Kalender");
+        await app.Click(".quicklinks button", "TITAN Wiki im Standardbrowser öffnen");
+        await app.Click(".nav-item", "TITAN Ocap im Standardbrowser öffnen");
+        await app.Navigate("TITAN News");
+        await app.Click("button", "Webseite öffnen");
         Assert.Equal(["https://bridge.test/kampagne/nordlicht/", "https://bridge.test/event-directory/kalender/", "https://wiki.bridge.test/", "https://ocap.bridge.test/", "https://bridge.test/"],
             app.Host.Browser.Opened.Skip(1).Select(u => u.AbsoluteUri));
         app.Host.Browser.Fail = true;
-        app.Click("button", "Webseite öffnen");
+        await app.Click("button", "Webseite öffnen");
         app.Wait("Der Link konnte nicht geöffnet werden.");
     }
 
@@ -193,13 +193,13 @@ public class PlatoonAppTests
         using (var website = app.Host.Website())
         using (var request = new HttpRequestMessage(HttpMethod.Post, BridgeHost.Origin + "wp-json/titan-app/v1/logout") { Headers = { Authorization = new("Bearer", app.Host.Storage.Saved!.Token) } })
             (await website.SendAsync(request)).EnsureSuccessStatusCode();
-        app.Click("button", "Veranstaltungen neu laden");
+        await app.Click("button", "Veranstaltungen neu laden");
         app.Wait("Deine App-Sitzung ist abgelaufen. Bitte mit deinem TITAN-Konto erneut anmelden.");
         Assert.Null(app.Host.Storage.Saved);
 
         app.SignIn();
-        app.Navigate("Einstellungen");
-        app.Click("button", "Abmelden");
+        await app.Navigate("Einstellungen");
+        await app.Click("button", "Abmelden");
         app.Wait("Mit TITAN-Konto anmelden");
         Assert.Null(app.Host.Storage.Saved);
     }
@@ -208,14 +208,14 @@ public class PlatoonAppTests
     public async Task A_failed_reply_blocks_that_event_until_the_list_is_reloaded()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("Veranstaltungen");
+        await app.Navigate("Veranstaltungen");
         app.Wait("9 TERMINE");
         app.Event("301:0")["closed"] = true;
-        app.Click("button.rsvp", "Für Stammtisch zusagen");
+        await app.Click("button.rsvp", "Für Stammtisch zusagen");
         app.Wait("Die Rückmeldung für diesen Termin ist geschlossen. Bitte den Termin neu laden.");
         var row = app.App.FindAll(".event-row").First(r => r.TextContent.Contains("Stammtisch"));
         Assert.All(row.QuerySelectorAll("button.rsvp"), button => Assert.True(button.HasAttribute("disabled")));
-        app.Click("button", "Veranstaltungen neu laden");
+        await app.Click("button", "Veranstaltungen neu laden");
         app.App.WaitForAssertion(() => Assert.Contains("Für diesen Termin ist keine Rückmeldung über die App möglich.",
             app.App.FindAll(".event-row").First(r => r.TextContent.Contains("Stammtisch")).TextContent), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain("Bitte den Termin neu laden.", app.App.Markup);
@@ -225,10 +225,10 @@ public class PlatoonAppTests
     public async Task Events_that_fail_to_load_keep_the_last_list_and_say_so()
     {
         await using var app = await Harness.SignedInAsync();
-        app.Navigate("Veranstaltungen");
+        await app.Navigate("Veranstaltungen");
         app.Wait("9 TERMINE");
         app.Event("302:0")["kind"] = "unbekannt";
-        app.Click("button", "Veranstaltungen neu laden");
+        await app.Click("button", "Veranstaltungen neu laden");
         app.Wait("Veranstaltungen konnten nicht aktualisiert werden.");
         Assert.Equal(9, app.Rows);
     }
