@@ -232,4 +232,13 @@ public class PlatoonAppTests
         app.Wait("Veranstaltungen konnten nicht aktualisiert werden.");
         Assert.Equal(9, app.Rows);
     }
+
+    [Fact]
+    public void Event_image_background_is_none_without_an_image_and_cannot_leave_the_css_string()
+    {
+        Assert.Equal("none", Titan.UI.Components.EventImage.Background(""));
+        Assert.Equal("url(\"https://bridge.test/images/event.png\")", Titan.UI.Components.EventImage.Background("https://bridge.test/images/event.png"));
+        var hostile = Titan.UI.Components.EventImage.Background("https://x/a.png\");background:red;(')\n");
+        Assert.Equal("url(\"https://x/a.png\\22 \\29 \\3b background:red\\3b \\28 \\27 \\29 \\a \")", hostile);
+    }
 }
