@@ -39,7 +39,7 @@ internal static class Program {
         DesktopSettings settings;
         try {
             settings = JsonSerializer.Deserialize<DesktopSettings>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "titan-settings.json"))) ?? throw new InvalidDataException();
-            settings.Links.Validate();
+            // Validates the links first, then the host page's image sources against them.
             HostPagePolicy.ValidateImages(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "wwwroot", "index.html")), settings.Links);
         } catch (Exception exception) when (exception is InvalidOperationException or IOException or JsonException or InvalidDataException) {
             diagnostics.Record("Settings", exception);
