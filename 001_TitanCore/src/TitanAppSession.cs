@@ -163,18 +163,7 @@ public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {
             response.Dispose();
-            lock (sync)
-            {
-                // Only the session that sent this request is cleared; a newer sign-in that
-                // happened meanwhile survives the 401.
-                if (ReferenceEquals(session, current))
-                {
-                    session = null;
-                    storage.Delete();
-                }
-            }
-            diagnostics?.Event("Session.Rejected");
-            throw new LoginException("Deine Sitzung ist ungültig. Bitte erneut anmelden.");
+            throw Reject(current);
         }
 
         lock (sync)
@@ -189,6 +178,24 @@ public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
         }
 
         return response;
+    }
+
+    /// <summary>
+    /// A 401 for the given session clears it and its stored copy. Only the session that sent the
+    /// request is cleared; a newer sign-in that happened meanwhile survives the 401.
+    /// </summary>
+    private LoginException Reject(BridgeSession current, Exception? inner = null)
+    {
+        lock (sync)
+        {
+            if (ReferenceEquals(session, current))
+            {
+                session = null;
+                storage.Delete();
+            }
+        }
+        diagnostics?.Event("Session.Rejected");
+        return new LoginException("Deine Sitzung ist ungültig. Bitte erneut anmelden.", inner);
     }
 
     public async Task<bool> SignOutAsync()
@@ -374,16 +381,7 @@ public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
         }
         catch (HttpRequestException exception) when (exception.StatusCode == System.Net.HttpStatusCode.Unauthorized)
         {
-            lock (sync)
-            {
-                if (ReferenceEquals(session, current))
-                {
-                    session = null;
-                    storage.Delete();
-                }
-            }
-            diagnostics?.Event("Session.Rejected");
-            throw new LoginException("Deine Sitzung ist ungültig. Bitte erneut anmelden.", exception);
+            throw Reject(current, exception);
         }
 
         lock (sync)
