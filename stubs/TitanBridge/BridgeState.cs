@@ -81,8 +81,7 @@ public sealed class BridgeState(JsonNode data, DateTimeOffset started)
     public object Row(JsonNode row, JsonNode member, string origin, bool details)
     {
         var id = Id(row);
-        var start = Started.AddHours((double)row["startHours"]!);
-        var end = start.AddHours((double)row["durationHours"]!);
+        var (start, end) = Times(row);
         List<(string Name, int Count, bool Mine)> accepted = [], declined = [];
         foreach (var (list, key) in new[] { (accepted, "accepted"), (declined, "declined") })
             list.AddRange(row[key]!.AsArray().Select(person => ((string)person!["name"]!, (int)person["count"]!, false)));
@@ -112,17 +111,21 @@ public sealed class BridgeState(JsonNode data, DateTimeOffset started)
         return result;
     }
 
+    (DateTimeOffset Start, DateTimeOffset End) Times(JsonNode row)
+    {
+        var start = Started.AddHours((double)row["startHours"]!);
+        return (start, start.AddHours((double)row["durationHours"]!));
+    }
+
     static bool CanRespond(JsonNode row, DateTimeOffset end) => row["closed"]?.GetValue<bool>() != true && DateTimeOffset.UtcNow < end;
 
     public IResult Reply(string id, string? response, JsonNode member, HttpContext context)
     {
         if (Find(id) is not { } row) return Bridge.Failure(404, "titan_not_found");
         if (response is not ("y" or "n")) return Bridge.Failure(400, "titan_unsupported_rsvp");
-        var start = Started.AddHours((double)row["startHours"]!);
-        if (!CanRespond(row, start.AddHours((double)row["durationHours"]!))) return Bridge.Failure(409, "titan_rsvp_closed");
+        if (!CanRespond(row, Times(row).End)) return Bridge.Failure(409, "titan_rsvp_closed");
         lock (sync) replies[(member["id"]!.ToString(), id)] = response;
-        var origin = $"{context.Request.Scheme}://{context.Request.Host}/";
-        return Renewed(context, Results.Json(new { @event = Row(row, member, origin, true) }));
+        return Renewed(context, Results.Json(new { @event = Row(row, member, Bridge.Origin(context), true) }));
     }
 
     /// <summary>A repeated request id is stored once; otherwise one report per ten minutes and five a day.</summary>
