@@ -246,6 +246,7 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
     Task RetryRestore()
     {
         if (signingIn || busy || disposed) return Task.CompletedTask;
+        error = "";
         return loginTask = RestoreCurrentSession();
     }
 
@@ -255,7 +256,7 @@ public class PlatoonApp : ComponentBase, IAsyncDisposable
     /// </summary>
     async Task RestoreCurrentSession()
     {
-        signingIn = true; error = "";
+        signingIn = true;
         using var attempt = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         loginAttempt = attempt;
         try
