@@ -32,14 +32,13 @@ public partial class SettingsView : ComponentBase
     [Parameter] public EventCallback OnCheckUpdates { get; set; }
     [Parameter] public EventCallback OnLogout { get; set; }
 
-    private readonly Dictionary<string, ActionNotice> running = new();
+    private readonly OrderedDictionary<string, ActionNotice> running = new();
     private ActionNotice? latestNotice;
     private ActionNotice? previousNotice;
     [Parameter] public string updateMessage { get; set; } = "";
     /// <summary>
     /// Shows the newest still-running notice while any remain, otherwise the last notice received.
-    /// Last() relies on the dictionary's enumeration order, which is not guaranteed to follow
-    /// insertion.
+    /// The ordered dictionary keeps insertion order, so Last() is the newest.
     /// </summary>
     private ActionNotice? visibleNotice => running.Count > 0 ? running.Values.Last() : latestNotice;
     /// <summary>
