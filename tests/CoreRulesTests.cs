@@ -38,7 +38,7 @@ public class CoreRulesTests
     [Fact]
     public void Shipped_desktop_settings_and_host_page_pass_the_start_checks()
     {
-        var folder = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "004_TitanDesktop");
+        var folder = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "Titan.Desktop");
         var settings = System.Text.Json.JsonSerializer.Deserialize<ShippedSettings>(File.ReadAllText(Path.Combine(folder, "titan-settings.json")))!;
         HostPagePolicy.ValidateImages(File.ReadAllText(Path.Combine(folder, "wwwroot", "index.html")), settings.Links);
         Assert.Equal(("https://unit-portal.example/", 50, ""), (settings.Links.Website, settings.Links.WebsitePastEventLimit, settings.Updates.ManifestUrl));
