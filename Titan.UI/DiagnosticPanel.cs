@@ -61,7 +61,7 @@ public class DiagnosticPanel : ComponentBase, IDisposable
             // id always carries the same description.
             builder.AddAttribute(21, "id", "diagnostic-description");builder.AddAttribute(22, "required");builder.AddAttribute(23, "minlength", "10");builder.AddAttribute(24, "maxlength", "1000");builder.AddAttribute(25, "rows", "3");builder.AddAttribute(26, "disabled", sending || submittedDescription != null);
             builder.AddAttribute(27, "aria-describedby", "diagnostic-hint");
-            builder.AddAttribute(28, "value", Microsoft.AspNetCore.Components.BindConverter.FormatValue(description));builder.AddAttribute(29, "oninput", EventCallback.Factory.CreateBinder(this, __value => description = __value, description));builder.SetUpdatesAttributeName("value");
+            builder.AddAttribute(28, "value", description);builder.AddAttribute(29, "oninput", EventCallback.Factory.CreateBinder(this, value => description = value, description));builder.SetUpdatesAttributeName("value");
             builder.CloseElement();
             builder.AddMarkupContent(30, "\n            ");
             builder.AddMarkupContent(31, "<p class=\"fine-print\" id=\"diagnostic-hint\">Sendet technische Logs und Versionsangaben an die TITAN-Administration. Der Bericht wird deinem Mitgliedskonto zugeordnet. Keine Passwörter oder Sitzungsdateien. Bitte auch in der Beschreibung keine Zugangsdaten angeben.</p>");

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Titan.Core;
@@ -118,13 +117,13 @@ public class EventDetails : ComponentBase
 
         builder.OpenComponent<ExternalLink>(38);
         builder.AddComponentParameter(39, "Class", "text-link");
-        builder.AddComponentParameter(40, "Url", RuntimeHelpers.TypeCheck<string>(Links.Calendar));
+        builder.AddComponentParameter(40, "Url", Links.Calendar);
         builder.AddAttribute(41, "ChildContent", (RenderFragment)(content =>
         {
             content.AddContent(42, "Webseite: Veranstaltungskalender");
             content.OpenComponent<Icon>(43);
             content.AddComponentParameter(44, "Name", "external");
-            content.AddComponentParameter(45, "Size", RuntimeHelpers.TypeCheck<int>(15));
+            content.AddComponentParameter(45, "Size", 15);
             content.CloseComponent();
         }));
         builder.CloseComponent();
@@ -139,14 +138,14 @@ public class EventDetails : ComponentBase
                 builder.OpenElement(46, "p");
                 builder.OpenComponent<ExternalLink>(47);
                 builder.AddComponentParameter(48, "Class", "text-link");
-                builder.AddComponentParameter(49, "Url", RuntimeHelpers.TypeCheck<string>(campaign.Url));
+                builder.AddComponentParameter(49, "Url", campaign.Url);
                 builder.AddAttribute(50, "ChildContent", (RenderFragment)(content =>
                 {
                     content.AddContent(51, "Kampagne: ");
                     content.AddContent(52, campaign.Name);
                     content.OpenComponent<Icon>(53);
                     content.AddComponentParameter(54, "Name", "external");
-                    content.AddComponentParameter(55, "Size", RuntimeHelpers.TypeCheck<int>(15));
+                    content.AddComponentParameter(55, "Size", 15);
                     content.CloseComponent();
                 }));
                 builder.CloseComponent();
@@ -160,7 +159,7 @@ public class EventDetails : ComponentBase
         if (Model.Participants is not null || (!Busy && string.IsNullOrEmpty(RefreshError)))
         {
             builder.OpenComponent<EventParticipantsPanel>(56);
-            builder.AddComponentParameter(57, "Model", RuntimeHelpers.TypeCheck<EventAttendance>(Model));
+            builder.AddComponentParameter(57, "Model", Model);
             builder.CloseComponent();
         }
         else if (Busy)
@@ -177,9 +176,9 @@ public class EventDetails : ComponentBase
         builder.AddAttribute(63, "class", "attendance-heading");
         builder.AddMarkupContent(64, "<h2>Deine Teilnahme</h2>");
         builder.OpenComponent<CalendarExportButton>(65);
-        builder.AddComponentParameter(66, "Model", RuntimeHelpers.TypeCheck<PlatoonEvent>(ev));
+        builder.AddComponentParameter(66, "Model", ev);
         builder.AddComponentParameter(67, "OnSaved",
-            RuntimeHelpers.TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>(this, OnSaved)));
+            EventCallback.Factory.Create<string>(this, OnSaved));
         // Keying the export button by event id makes Blazor discard and recreate it when a
         // different event is shown, so no state from the previous event carries over.
         builder.SetKey(ev.Id);
@@ -251,12 +250,11 @@ public class EventDetails : ComponentBase
         // Attendance changes are only forwarded through OnChange; the parent owns saving,
         // AttendanceBusy and the Feedback text passed back in.
         builder.OpenComponent<AttendanceActions>(105);
-        builder.AddComponentParameter(106, "Model", RuntimeHelpers.TypeCheck<EventAttendance>(Model));
-        builder.AddComponentParameter(107, "Busy", RuntimeHelpers.TypeCheck<bool>(AttendanceBusy));
-        builder.AddComponentParameter(108, "Feedback", RuntimeHelpers.TypeCheck<string>(Feedback));
+        builder.AddComponentParameter(106, "Model", Model);
+        builder.AddComponentParameter(107, "Busy", AttendanceBusy);
+        builder.AddComponentParameter(108, "Feedback", Feedback);
         builder.AddComponentParameter(109, "OnChange",
-            RuntimeHelpers.TypeCheck<EventCallback<AttendanceStatus>>(
-                EventCallback.Factory.Create<AttendanceStatus>(this, OnChange)));
+            EventCallback.Factory.Create<AttendanceStatus>(this, OnChange));
         builder.CloseComponent();
         builder.CloseElement();
         builder.CloseElement();

@@ -57,7 +57,7 @@ public class UpdatePanel : ComponentBase, IDisposable
             builder.OpenElement(6, "button");
             builder.AddAttribute(7, "class", SettingsStyle ? "secondary about-action" : "text-link");
             builder.AddAttribute(8, "disabled", Checking || installing);
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(OpenAsync)));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenAsync));
             builder.AddContent(10, installing ? "Wird heruntergeladen …" : "Update installieren");
             builder.CloseElement();
         }
