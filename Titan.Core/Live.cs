@@ -62,13 +62,13 @@ public sealed class LiveEventService(HttpClient client, AppLinks links, TitanApp
             // The warning text is HTML-decoded and reduced to a 32-bit hash by multiplying by
             // 16777619 and XOR-ing each char, with uint arithmetic wrapping silently; only a text
             // whose hash matches one of the two expected values is accepted.
-            uint decoded = WebUtility.HtmlDecode(warningText ?? "").Aggregate(0U, (current, value) => (current * 16777619) ^ value);
+            uint hash = WebUtility.HtmlDecode(warningText ?? "").Aggregate(0U, (current, value) => (current * 16777619) ^ value);
             // Each known code has two accepted text hashes: the first selects the past-event-limit
             // message and the second selects the oversized-calendar message. Any other text for a
             // known code throws instead of being shown.
             uint[] expected = index == 0 ? [2075528271, 2040040703] : [2075520079, 2039995951];
-            if (decoded == expected[0]) ListWarning = $"Aktuell werden die {links.WebsitePastEventLimit} Veranstaltungen auf der Webseite angezeigt.";
-            else if (decoded != expected[1]) throw new InvalidDataException();
+            if (hash == expected[0]) ListWarning = $"Aktuell werden die {links.WebsitePastEventLimit} Veranstaltungen auf der Webseite angezeigt.";
+            else if (hash != expected[1]) throw new InvalidDataException();
             else ListWarning = "Der Veranstaltungskalender ist zu umfangreich. Bitte die Platoonführung informieren.";
         }
         List<EventAttendance> items = [];

@@ -24,7 +24,7 @@ public class UpdatePanel : ComponentBase, IDisposable
     private bool installing;
     private bool disposed;
     private CancellationTokenSource? pending;
-    private string openMessage = "";
+    private string installMessage = "";
     private UpdateResult? previousResult;
     private bool wasChecking;
 
@@ -34,7 +34,7 @@ public class UpdatePanel : ComponentBase, IDisposable
     /// </summary>
     private bool InstallReplacesCheck => Result is { State: UpdateState.Available, Download: not null };
 
-    private string StatusMessage => openMessage.Length > 0 ? openMessage : Message;
+    private string StatusMessage => installMessage.Length > 0 ? installMessage : Message;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -57,7 +57,7 @@ public class UpdatePanel : ComponentBase, IDisposable
             builder.OpenElement(6, "button");
             builder.AddAttribute(7, "class", SettingsStyle ? "secondary about-action" : "text-link");
             builder.AddAttribute(8, "disabled", Checking || installing);
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenAsync));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, InstallAsync));
             builder.AddContent(10, installing ? "Wird heruntergeladen …" : "Update installieren");
             builder.CloseElement();
         }
@@ -96,19 +96,19 @@ public class UpdatePanel : ComponentBase, IDisposable
     {
         // Clears the local install message when a new check starts or the result changes, but
         // never mid-install, so progress text is not lost to a parent re-render.
-        if (!installing && ((!wasChecking && Checking) || !Equals(previousResult, Result))) openMessage = "";
+        if (!installing && ((!wasChecking && Checking) || !Equals(previousResult, Result))) installMessage = "";
         previousResult = Result;
         wasChecking = Checking;
     }
 
-    private async Task OpenAsync()
+    private async Task InstallAsync()
     {
         // Guards against double clicks and against a result that lost its download between render
         // and click.
         if (disposed || installing || Result is not { State: UpdateState.Available, Download: not null }) return;
 
         installing = true;
-        openMessage = "Update wird heruntergeladen.";
+        installMessage = "Update wird heruntergeladen.";
         // The source is disposed when this method exits, which is why pending is cleared in
         // finally before Cancel could reach it.
         using var operation = new CancellationTokenSource();
@@ -116,16 +116,16 @@ public class UpdatePanel : ComponentBase, IDisposable
         var failed = false;
         try
         {
-            await OnStatusChanged.InvokeAsync(new("install", openMessage, false, true));
+            await OnStatusChanged.InvokeAsync(new("install", installMessage, false, true));
             await Updates.InstallAsync(Result, operation.Token);
-            openMessage = "Installation wird gestartet.";
+            installMessage = "Installation wird gestartet.";
         }
         catch (OperationCanceledException)
         {
             // A cancellation not requested through this source, such as a timeout inside the
             // service, is reported as a failure, not as a user cancel.
             failed = !operation.IsCancellationRequested;
-            openMessage = operation.IsCancellationRequested ? "Update abgebrochen." : "Der Download hat zu lange gedauert. Bitte erneut versuchen.";
+            installMessage = operation.IsCancellationRequested ? "Update abgebrochen." : "Der Download hat zu lange gedauert. Bitte erneut versuchen.";
         }
         catch (Exception exception)
         {
@@ -133,7 +133,7 @@ public class UpdatePanel : ComponentBase, IDisposable
             Diagnostics.Record("InstallUpdate", exception);
             // Messages from these two exception types are shown to the user as they are; all
             // others get a generic text.
-            openMessage = exception is InvalidDataException or InvalidOperationException
+            installMessage = exception is InvalidDataException or InvalidOperationException
                 ? exception.Message
                 : "Das Update konnte nicht heruntergeladen oder gestartet werden. Bitte erneut versuchen.";
         }
@@ -143,7 +143,7 @@ public class UpdatePanel : ComponentBase, IDisposable
             installing = false;
             // Skipped after disposal so no status is pushed from a component that has left the
             // tree; installing is still reset.
-            if (!disposed) await OnStatusChanged.InvokeAsync(new("install", openMessage, failed, false));
+            if (!disposed) await OnStatusChanged.InvokeAsync(new("install", installMessage, failed, false));
         }
     }
 
