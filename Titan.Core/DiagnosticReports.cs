@@ -29,8 +29,7 @@ public sealed class DiagnosticReports(HttpClient client, AppLinks links, TitanAp
             // The cached payload keeps its first description, so a retry cannot silently send
             // changed text under the same request id.
             if (pendingPayload.description != description) throw new InvalidOperationException("Für eine geänderte Beschreibung bitte einen neuen Bericht beginnen.");
-            var payload = pendingPayload;
-            using var request = new HttpRequestMessage(HttpMethod.Post, links.Api("diagnostics")) { Content = JsonContent.Create(payload) };
+            using var request = new HttpRequestMessage(HttpMethod.Post, links.Api("diagnostics")) { Content = JsonContent.Create(pendingPayload) };
             // Caps the response size at 16,384.
             using var response = await session.SendAsync(client, request, member, cancellationToken, 16_384);
             if (response.StatusCode == HttpStatusCode.TooManyRequests) throw new InvalidOperationException("Sendelimit erreicht: ein Bericht pro zehn Minuten, höchstens fünf in 24 Stunden.");

@@ -50,7 +50,6 @@ public sealed class LiveEventService(HttpClient client, AppLinks links, TitanApp
         // no longer reports it.
         ListWarning = null;
         var codes = new[] { "titan_event_limit", "titan_scan_limit" };
-        Uri websiteUri = new(links.Website);
         foreach (var warning in document.RootElement.GetProperty("warnings").EnumerateArray())
         {
             // Warnings without a code, or with an unknown code, are skipped rather than rejected.

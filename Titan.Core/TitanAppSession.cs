@@ -1,7 +1,7 @@
 namespace Titan.Core;
 
 /// <summary>The sole owner of the authenticated WordPress session and renewal state.</summary>
-public sealed partial class TitanAppSession : IAppSession, IAsyncDisposable
+public sealed class TitanAppSession : IAppSession, IAsyncDisposable
 {
     private LoginBroker broker;
     private TitanBridgeClient bridge;

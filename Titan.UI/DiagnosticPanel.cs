@@ -128,9 +128,8 @@ public class DiagnosticPanel : ComponentBase, IDisposable
             // Only the first attempt fixes the description. Retries resend the stored text even if
             // the field has been changed since.
             submittedDescription ??= description;
-            var id = await Reports!.SendAsync(Member, submittedDescription, requestId, operation.Token);
-            confirmedId = id;
-            message = "Bericht gesendet. Berichtsnummer: " + id;
+            confirmedId = await Reports!.SendAsync(Member, submittedDescription, requestId, operation.Token);
+            message = "Bericht gesendet. Berichtsnummer: " + confirmedId;
             expanded = false;
             description = "";
             submittedDescription = null;
