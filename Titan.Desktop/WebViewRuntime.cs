@@ -1,7 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Windows;
-using Titan.Desktop;
 
 namespace Titan.Desktop;
 
