@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Titan.Tests;
 
-public class BridgeJobsTests
+public class BridgeTests
 {
     [Fact]
     public async Task Sign_in_through_the_browser_sets_the_member_and_saves_the_session()
